@@ -1,0 +1,7 @@
+namespace GaldaTro.Common
+{
+    /// <summary>
+    /// Signature for events carrying order details in OrderEventArgs.
+    /// </summary>
+    public delegate void OrderEventHandler(object sender, OrderEventArgs args);
+}

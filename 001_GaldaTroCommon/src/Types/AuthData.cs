@@ -1,0 +1,20 @@
+namespace GaldaTro.Common.Types
+{
+    using CookComputing.XmlRpc;
+
+    /// <summary>
+    /// Sign-in data; LoadGonfig goes out as "withConfig".
+    /// </summary>
+    public struct AuthData
+    {
+        #region Fields
+
+        [XmlRpcMember("login")]
+        public string Login;
+        [XmlRpcMember("password")]
+        public string Password;
+        [XmlRpcMember("withConfig")]
+        public bool LoadGonfig;
+        #endregion
+    }
+}
