@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DotRas;
-using GaldaTro.Common.Helpers;
 using GaldaTro.Common.Types;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;

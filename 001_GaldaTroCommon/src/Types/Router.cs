@@ -357,15 +357,15 @@ namespace GaldaTro.Common.Types
                     {
                         Retries = 3,
                         Recursion = true,
-                        TransportType = TransportType.Udp,
+                        TransportType = Heijden.DNS.TransportType.Udp,
                         TimeOut = 3,
                         UseCache = false,
                     };
             }
 
-            // Queries always go to this public server rather than the system resolver, so names
-            // resolve the same way whatever DNS the tunnel or adapter sets.
-            _resolver.DnsServer = "8.8.8.8";
+            // Queries go to the first DNS server of BaseConf.xml rather than the system resolver, so
+            // names resolve the same way whatever DNS the tunnel or adapter sets.
+            _resolver.DnsServer = Config.DnsServers.FirstOrDefault();
             try
             {
                 IPAddress[] result = _resolver.GetHostAddresses(host);

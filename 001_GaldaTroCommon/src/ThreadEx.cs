@@ -1,0 +1,24 @@
+using System.Threading;
+
+namespace GaldaTro.Common
+{
+    public static class ThreadEx
+    {
+        /// <summary>
+        /// Puts the given thread, which must be the calling one, to sleep; an Interrupt wakes it
+        /// early without an error.
+        /// </summary>
+        public static void SleepEx(Thread thread, int milliseconds)
+        {
+            if (thread != Thread.CurrentThread)
+                return;
+            try
+            {
+                Thread.Sleep(milliseconds);
+            }
+            catch (ThreadInterruptedException)
+            {
+            }
+        }
+    }
+}
