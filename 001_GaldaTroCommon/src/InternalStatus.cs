@@ -12,7 +12,8 @@ namespace GaldaTro.Common
         ReConnecting,
         Connecting,
         Disconnecting,
-        Error
+        Error,
+        Prepared
         #endregion
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using GaldaTro.Common.Connectors;
 using SelteLor.Controls;
 using Microsoft.Win32;

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using GaldaTro.Common;
 using GaldaTro.Common.Connectors;
+using GaldaTro.Common.Types;
 using log4net;
 
 namespace SelteLor
@@ -145,7 +146,7 @@ namespace SelteLor
                 // when it closes.
                 Application.Current.MainWindow = new MainWindow();
                 Application.Current.MainWindow.Show();
-                StatsReporter.QueueReportEvent(EventType.Login, null);
+                StatsReporter.QueueReportEvent(EventType.RunApp, null);
                 Close();
             }
         }

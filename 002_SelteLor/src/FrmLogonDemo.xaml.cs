@@ -81,7 +81,7 @@ namespace SelteLor
 			Application.Current.MainWindow = new MainWindow();
 			Application.Current.MainWindow.Show();
 
-			GaldaTro.Common.StatsReporter.QueueReportEvent(EventType.WindowsstartConnect,null);
+			GaldaTro.Common.StatsReporter.QueueReportEvent(EventType.RunDemo,null);
 			Close();
 		}
 

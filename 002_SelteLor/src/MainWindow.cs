@@ -162,15 +162,15 @@ namespace SelteLor
                 return;
             }
 
-            // A null order is dropped before the switch, so even ListUpdated and ListNotFound
+            // A null order is dropped before the switch, so even Update and Add
             // rebuild nothing when they arrive without an order.
             if (order == null)
                 return;
 
             switch (change)
             {
-                case OrderChange.Removed:
-                case OrderChange.Updated:
+                case OrderChange.Remove:
+                case OrderChange.Modify:
                     
                     // ищем контрол для этого заказа
                     var ctl = pnlControls.Children.OfType<IOrderContainer>().FirstOrDefault(c => c.Order.OrderId == order.OrderId);
@@ -182,7 +182,7 @@ namespace SelteLor
                     }
                     
                     // пользователь удален - удаляем контрол
-                    if (change == OrderChange.Removed)
+                    if (change == OrderChange.Remove)
                     {
                         // The cast requires every IOrderContainer placed in pnlControls to be a
                         // UserControl.
@@ -196,12 +196,12 @@ namespace SelteLor
                     
                     break;
 
-                case OrderChange.ListUpdated:
+                case OrderChange.Update:
                     // List changes rebuild the whole panel for the current state.
                     SetControls();
                     break;
 
-                case OrderChange.ListNotFound:
+                case OrderChange.Add:
                     SetControls();
                     break;
             }

@@ -21,6 +21,8 @@ namespace SelteLor
         public TrayController()
         {
             InitializeComponent();
+            // The window is never shown, so the icon is created here rather than on Loaded.
+            tb.ForceCreate(false);
         }
 
         #endregion

@@ -126,7 +126,7 @@ namespace SelteLor.Controls
         }
 
         /// <summary>
-        /// Everything is disabled first, then re-enabled for the current state. Only NotConnected
+        /// Everything is disabled first, then re-enabled for the current state. Only Disconnected
         /// allows extending, changing country and switching protocol. In the transitional states
         /// Connect stays disabled and its caption shows progress.
         /// </summary>
@@ -150,7 +150,7 @@ namespace SelteLor.Controls
                     btnConnect.IsEnabled = true;
                     break;
 
-                case InternalStatus.Reconnecting:
+                case InternalStatus.ReConnecting:
                 case InternalStatus.Connecting:
                 case InternalStatus.Disconnecting:
                     btnLogs.IsEnabled = true;
@@ -158,11 +158,11 @@ namespace SelteLor.Controls
                         btnConnect.Content = "Disconnecting...";
                     if (_order.ConnectStatus == InternalStatus.Connecting)
                         btnConnect.Content = "Connecting...";
-                    if (_order.ConnectStatus == InternalStatus.Reconnecting)
+                    if (_order.ConnectStatus == InternalStatus.ReConnecting)
                         btnConnect.Content = "Reconnecting...";
                     break;
 
-                case InternalStatus.NotConnected:
+                case InternalStatus.Disconnected:
                     lblCountries.IsEnabled = true;
                     lblOrder.IsEnabled = true;
                     lblTimeLeft.IsEnabled = true;
@@ -183,9 +183,9 @@ namespace SelteLor.Controls
                     break;
             }
 
-            // This keeps one connection at a time. If any other order is not NotConnected, that
+            // This keeps one connection at a time. If any other order is not Disconnected, that
             // order's state overrides this control's buttons.
-            var otherOrder = Config.ActiveOrders.FirstOrDefault(c => c.ConnectStatus != InternalStatus.NotConnected && c.OrderId != _order.OrderId);
+            var otherOrder = Config.ActiveOrders.FirstOrDefault(c => c.ConnectStatus != InternalStatus.Disconnected && c.OrderId != _order.OrderId);
             if (otherOrder != null)
                 SyncOrderStatus(otherOrder);
         }
@@ -210,7 +210,7 @@ namespace SelteLor.Controls
             switch (order.ConnectStatus)
             {
                 case InternalStatus.Connected:
-                case InternalStatus.Reconnecting:
+                case InternalStatus.ReConnecting:
                 case InternalStatus.Connecting:
                 case InternalStatus.Disconnecting:
                     btnLogs.IsEnabled = true;
@@ -218,7 +218,7 @@ namespace SelteLor.Controls
                     btnConnect.IsEnabled = false;
                     break;
 
-                case InternalStatus.NotConnected:
+                case InternalStatus.Disconnected:
                     lblCountries.IsEnabled = true;
                     lblOrder.IsEnabled = true;
                     lblTimeLeft.IsEnabled = true;
@@ -292,8 +292,8 @@ namespace SelteLor.Controls
 
                 if (args.Order.OrderId == _order.OrderId)
                 {
-                    // An order that is already NotConnected is not moved back into Disconnecting.
-                    if (_order.ConnectStatus != InternalStatus.NotConnected)
+                    // An order that is already Disconnected is not moved back into Disconnecting.
+                    if (_order.ConnectStatus != InternalStatus.Disconnected)
                         _order.ConnectStatus = InternalStatus.Disconnecting;
                     ShowOrderStatus();
                 } else
@@ -336,7 +336,7 @@ namespace SelteLor.Controls
                 {
                     if (args.Order.OrderId == _order.OrderId)
                     {
-                        _order.ConnectStatus = InternalStatus.NotConnected;
+                        _order.ConnectStatus = InternalStatus.Disconnected;
                         _order.SaveOrderState();
                         ShowOrderStatus();
                     }
@@ -389,19 +389,19 @@ namespace SelteLor.Controls
         }
 
         /// <summary>
-        /// Acts as a toggle. Error or NotConnected starts a connect, Connected starts a disconnect,
+        /// Acts as a toggle. Error or Disconnected starts a connect, Connected starts a disconnect,
         /// and the transitional states do nothing. The second check sees the status set by the
         /// first, so one call never does both.
         /// </summary>
         public void RunConnect()
         {
-            if (_order.ConnectStatus == InternalStatus.Error || _order.ConnectStatus == InternalStatus.NotConnected)
+            if (_order.ConnectStatus == InternalStatus.Error || _order.ConnectStatus == InternalStatus.Disconnected)
             {
                 // Status is set and saved before the Connecting event is raised, so listeners
                 // already see this order as busy.
                 _order.ConnectStatus = InternalStatus.Connecting;
                 _order.SaveOrderState();
-                StatsReporter.QueueReportEvent(EventType.BeginConnect, _order);
+                StatsReporter.QueueReportEvent(EventType.RunOrder, _order);
                 GlobalEvents.Connecting(this, _order);
                 Config.ManualDisconnect = false;
                 DoConnect();

@@ -47,7 +47,7 @@ namespace SelteLor.Controls
             {
                 btnConnect.IsEnabled = true;
                 btnConnect.Content = "Connect";
-                Order.ConnectStatus = InternalStatus.NotConnected;
+                Order.ConnectStatus = InternalStatus.Disconnected;
             } else
                 btnConnect.Dispatcher.Invoke(new OrderEventHandler(DoDisconnected), DispatcherPriority.Normal, sender, args);
         }
@@ -143,12 +143,12 @@ namespace SelteLor.Controls
         }
 
         /// <summary>
-        /// NotConnected starts a PPTP connect; any other status disconnects. The button stays
+        /// Disconnected starts a PPTP connect; any other status disconnects. The button stays
         /// disabled until a Connected or Disconnected event arrives.
         /// </summary>
         private void BtnConnectClick(object sender, RoutedEventArgs e)
         {
-            if (Order.ConnectStatus == InternalStatus.NotConnected)
+            if (Order.ConnectStatus == InternalStatus.Disconnected)
             {
                 if (_order == null)
                     return;
