@@ -141,11 +141,9 @@ namespace GaldaTro.Common
         {
             get
             {
-                // Reads the HotRestart value of the client key, while the setter writes a
-                // HotRestart subkey; a subkey is not a value, so this getter reads "False" unless
-                // a HotRestart value exists.
-                bool val = Boolean.Parse(SafeStr(Registry.GetValue(RegRootFull, "HotRestart", "False"), "False"));
-                return val;
+                // The snapshot exists once the setter has written the HotRestart subkey.
+                using (RegistryKey rkeyHr = Registry.CurrentUser.OpenSubKey(RegRoot + "HotRestart"))
+                    return rkeyHr != null;
             }
             set
             {

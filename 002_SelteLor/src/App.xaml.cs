@@ -84,8 +84,6 @@ namespace SelteLor
                 return;
             }
 
-            Config.HotRestart = false;
-
             GlobalEvents.OnConnected += OnConnected;
             GlobalEvents.OnDisconnected += OnDisconnected;
             GlobalEvents.OnConnecting += OnConnecting;
@@ -104,6 +102,7 @@ namespace SelteLor
             {
                 OnAppStarted();
             }
+            Config.HotRestart = false;
 
             OrderMon.Start();
         }
@@ -255,10 +254,25 @@ namespace SelteLor
                 return;
             }
 
-            if (current.Contains("FrmMainWindow"))
+            if (current.Contains("MainWindow"))
             {
                 if (Current.MainWindow is MainWindow)
                 {
+                    return;
+                }
+
+                // The main window reads the client data and the orders as it opens, so they are
+                // loaded first, as the logon window's sign-in loads them.
+                try
+                {
+                    Site.Demo = false;
+                    Site.Connect(null, null);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log.Error(ex.Message, ex);
+                    Config.Authorized = false;
+                    Tray.ShowLogonWindow();
                     return;
                 }
 

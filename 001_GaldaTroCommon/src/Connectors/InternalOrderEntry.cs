@@ -176,8 +176,8 @@ namespace GaldaTro.Common.Connectors
 
         public void SetRasEntry(RasConnection conn)
         {
-            if (RasConnector == null) RasConnector = new RasConnector(this);
-            RasConnector.Handle = conn.Handle;
+            if (_ras == null) _ras = new RasConnector(this);
+            _ras.Handle = conn.Handle;
 
         }
 

@@ -409,20 +409,28 @@ namespace GaldaTro.Common.Types
 
         public bool DropGateways()
         {
-            return true;
+            // Deletes the default route through each recorded gateway; true when route did it for
+            // every one.
+            string[] gates = _backup.DefaultIPGateway ?? new string[0];
+            bool dropped = gates.Length > 0;
+            foreach (string gate in gates)
+            {
+                dropped = DeleteRoute("0.0.0.0", "0.0.0.0", gate) && dropped;
+            }
+            return dropped;
         }
 
         public bool RestoreGateways()
         {
-            // RestoreGateways fails only when no gateway is recorded; with at least one it returns
-            // true.
+            // RestoreGateways fails when no gateway is recorded; otherwise it adds the default route
+            // back through the first one and tells whether route did it.
             if (_backup.DefaultIPGateway == null || _backup.DefaultIPGateway.Length < 1)
             {
                 Logger.Log.Error("Unable to restore gateway - backup.DefaultIPGateway if empty");
                 return false;
             }
 
-            return true;
+            return AppendRoute2("0.0.0.0", "0.0.0.0", _backup.DefaultIPGateway[0]);
         }
 
         private bool ReadBackup()

@@ -330,19 +330,19 @@ namespace SelteLor.Controls
         {
             if (btnConnect.Dispatcher.CheckAccess())
             {
-                // With AutoReconnect on, DoConnect runs after any disconnect event, for this
-                // control's own order, whichever order the event names.
-                if (Config.AutoReconnect)
+                // With AutoReconnect on, a connection that dropped without the user's disconnect is
+                // connected again by the control of its own order.
+                if (Config.AutoReconnect && !Config.ManualDisconnect)
                 {
                     if (args.Order.OrderId == _order.OrderId)
                     {
                         _order.ConnectStatus = InternalStatus.Disconnected;
                         _order.SaveOrderState();
                         ShowOrderStatus();
+                        DoConnect();
                     }
                     else
                         SyncOrderStatus(args.Order);
-                    DoConnect();
                 }
                 else
                 {

@@ -34,9 +34,7 @@ namespace SelteLor.Controls {
 		}
 
 		private void LblSupportMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
-			// The support link goes to the site root with an empty fragment instead of its own
-			// path.
-			Process.Start(string.Format("{0}/#", BaseUrl));
+			Process.Start(string.Format("{0}/contact/", BaseUrl));
 		}
 	}
 }
