@@ -84,5 +84,19 @@ namespace GaldaTro.Tests
                 GlobalEvents.OnOrderChanged -= record;
             }
         }
+
+        [Fact]
+        public void OrderLineRules()
+        {
+            Config.ClearOrders();
+            // A past end time makes an order expired whatever the service says; an unknown status
+            // puts it in neither list.
+            Config.UpdateOrders(new List<OrderEntry> { Order(41, "active", -1), Order(42, "blocked", 5) }, false);
+            Assert.Equal(41, Assert.Single(Config.ExpiredOrders).OrderId);
+            Assert.Empty(Config.ActiveOrders);
+
+            Assert.Equal(("Standart", "Double", "Triple", "cascade4"),
+                (Config.FixOrderType("standart"), Config.FixOrderType("cascade2"), Config.FixOrderType("cascade3"), Config.FixOrderType("cascade4")));
+        }
     }
 }

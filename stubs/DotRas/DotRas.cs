@@ -417,6 +417,8 @@ namespace DotRas
             RasConnectionState.Authenticated, RasConnectionState.Connected
         };
 
+        private const int StateTime = 50;
+
         public event EventHandler<StateChangedEventArgs> StateChanged;
         public event EventHandler<DialCompletedEventArgs> DialCompleted;
 
@@ -440,6 +442,8 @@ namespace DotRas
 
         private void Dial(RasEntry entry, string entryName, string phoneBookPath, RasHandle handle)
         {
+            // Like a real dial, this takes a while: the caller has its handle before anything is told.
+            Thread.Sleep(StateTime);
             if (entry == null || string.IsNullOrEmpty(entry.PhoneNumber))
             {
                 handle.Close();
@@ -456,7 +460,10 @@ namespace DotRas
             }
 
             foreach (RasConnectionState state in DialStates)
+            {
                 OnStateChanged(new StateChangedEventArgs { State = state });
+                Thread.Sleep(StateTime);
+            }
             RasConnection connection = RasConnection.Register(entryName, phoneBookPath, handle);
             OnDialCompleted(new DialCompletedEventArgs { Connected = true, Handle = handle });
             RasConnectionWatcher.Raise(connection, true);
