@@ -82,6 +82,10 @@ namespace GaldaTro.Tests
             Assert.Equal(("203.0.113.7", "Netherlands"), (Config.IpData.Ip, Config.IpData.Country));
             Assert.Equal("Japan → Germany → xx", Config.ExpandCountries("jp  DE xx"));
 
+            service.Answer = body => Result("<nil/>");
+            Assert.False(site.DoGetUserCountries());
+            Assert.Equal("Netherlands", Config.IpData.Country);
+
             service.Answer = body => Fault("Wrong password");
             Assert.False(site.DoGetUserCountries());
             Assert.Equal("Ошибка авторизации. Проверьте правильность ввода имени и пароля.", site.Message);

@@ -423,7 +423,7 @@ namespace GaldaTro.Common
 
         public static bool SetAutorun(bool autorun)
         {
-            var process = Assembly.GetExecutingAssembly().Location;
+            var process = Assembly.GetEntryAssembly().Location;
             // CreateSubKey opens the per-user Run key, creating it if absent.
             var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run\");
             if (key == null)

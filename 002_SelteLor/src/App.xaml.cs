@@ -223,10 +223,12 @@ namespace SelteLor
                 visible = Boolean.Parse(visibleWindow);
             }
 
-            if (string.IsNullOrEmpty(current))
+            // The tray window is never shown, so a snapshot naming it counts as no window.
+            if (string.IsNullOrEmpty(current) || current.Contains("TrayController"))
             {
                 Config.Authorized = false;
                 current = "FrmLogon";
+                visible = true;
             }
            
             Config.Authorized = authorizedBool;

@@ -53,6 +53,7 @@ namespace SelteLor
         static bool Update2()
         {
             var wc = new WebClient();
+            string basePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             var serverVersion = new Version("0.0.0.0");
             var clientVersion = new Version("0.0.0.0");
@@ -61,7 +62,7 @@ namespace SelteLor
             {
                 Logger.Log.Info("Check server version " + Config.UpdateBaseUri + "/update.txt");
                 serverVersion = Version.Parse(wc.DownloadString(Config.UpdateBaseUri + "/update.txt"));
-                clientVersion = Version.Parse(File.ReadAllText("update"));
+                clientVersion = Version.Parse(File.ReadAllText(Path.Combine(basePath, "update")));
                 Logger.Log.Info("Server: " + serverVersion.ToString() + "  Client: " + clientVersion.ToString());
                 int result = clientVersion.CompareTo(serverVersion);
                 if (result != -1)
@@ -72,11 +73,12 @@ namespace SelteLor
                 Logger.Log.Info(serverVersion.ToString() + " > " + clientVersion.ToString());
 
                 Logger.Log.Info("Download updates file: " + Config.UpdateBaseUri + "/galdatro.msi");
-                wc.DownloadFile(Config.UpdateBaseUri + "/galdatro.msi", "galdatro.msi");
-                wc.DownloadFile(Config.UpdateBaseUri + "/update.bat", "update.bat");
+                wc.DownloadFile(Config.UpdateBaseUri + "/galdatro.msi", Path.Combine(basePath, "galdatro.msi"));
+                wc.DownloadFile(Config.UpdateBaseUri + "/update.bat", Path.Combine(basePath, "update.bat"));
                 
                 Process update = new Process();
-                update.StartInfo.FileName = "update.bat";
+                update.StartInfo.FileName = Path.Combine(basePath, "update.bat");
+                update.StartInfo.WorkingDirectory = basePath;
                 Logger.Log.Info("Start Update");
                 update.Start();
                 return true;

@@ -264,23 +264,11 @@ namespace CookComputing.XmlRpc
         private void WriteValue(XmlWriter writer, object value)
         {
             writer.WriteStartElement("value");
+            // The project sends strings, booleans and structs.
             if (value is string)
                 WriteScalar(writer, "string", (string)value);
-            else if (value is int)
-                WriteScalar(writer, "i4", ((int)value).ToString(CultureInfo.InvariantCulture));
             else if (value is bool)
                 WriteScalar(writer, "boolean", (bool)value ? "1" : "0");
-            else if (value is DateTime)
-                WriteScalar(writer, "dateTime.iso8601", ((DateTime)value).ToString(DateFormat, CultureInfo.InvariantCulture));
-            else if (value is Array)
-            {
-                writer.WriteStartElement("array");
-                writer.WriteStartElement("data");
-                foreach (object item in (Array)value)
-                    WriteValue(writer, item);
-                EndElement(writer);
-                writer.WriteEndElement();
-            }
             else
             {
                 writer.WriteStartElement("struct");
@@ -336,6 +324,9 @@ namespace CookComputing.XmlRpc
                     return ChangeType(text.Trim() == "1", type);
                 case "double":
                     return ChangeType(double.Parse(text, CultureInfo.InvariantCulture), type);
+                case "nil":
+                    // No value: null, or the default of a value type, as an absent struct member.
+                    return type.IsValueType ? Activator.CreateInstance(type) : null;
                 case "dateTime.iso8601":
                     return ChangeType(DateTime.ParseExact(text.Trim(), DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None), type);
                 default:

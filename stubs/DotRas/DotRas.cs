@@ -433,32 +433,16 @@ namespace DotRas
         public RasHandle DialAsync()
         {
             var handle = new RasHandle();
-            RasEntry entry = RasPhoneBook.Book(PhoneBookPath)[EntryName];
             string entryName = EntryName;
             string phoneBookPath = PhoneBookPath;
-            new Thread(() => Dial(entry, entryName, phoneBookPath, handle)) { IsBackground = true }.Start();
+            new Thread(() => Dial(entryName, phoneBookPath, handle)) { IsBackground = true }.Start();
             return handle;
         }
 
-        private void Dial(RasEntry entry, string entryName, string phoneBookPath, RasHandle handle)
+        private void Dial(string entryName, string phoneBookPath, RasHandle handle)
         {
             // Like a real dial, this takes a while: the caller has its handle before anything is told.
             Thread.Sleep(StateTime);
-            if (entry == null || string.IsNullOrEmpty(entry.PhoneNumber))
-            {
-                handle.Close();
-                OnStateChanged(new StateChangedEventArgs
-                {
-                    State = RasConnectionState.Disconnected,
-                    ErrorCode = entry == null ? 623 : 868,
-                    ErrorMessage = entry == null
-                        ? "The system could not find the phone book entry for this connection."
-                        : "The remote connection was not made because the name of the remote access server did not resolve."
-                });
-                OnDialCompleted(new DialCompletedEventArgs { Handle = handle });
-                return;
-            }
-
             foreach (RasConnectionState state in DialStates)
             {
                 OnStateChanged(new StateChangedEventArgs { State = state });
