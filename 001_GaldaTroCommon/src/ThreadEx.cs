@@ -5,13 +5,11 @@ namespace GaldaTro.Common
     public static class ThreadEx
     {
         /// <summary>
-        /// Puts the given thread, which must be the calling one, to sleep; an Interrupt wakes it
-        /// early without an error.
+        /// Puts the given thread, which is the calling one, to sleep; an Interrupt wakes it early
+        /// without an error.
         /// </summary>
         public static void SleepEx(Thread thread, int milliseconds)
         {
-            if (thread != Thread.CurrentThread)
-                return;
             try
             {
                 Thread.Sleep(milliseconds);
