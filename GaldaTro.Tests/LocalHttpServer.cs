@@ -2,16 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
+
+// The library's HttpWebRequest reads its certificate check from ServicePointManager.
+#pragma warning disable SYSLIB0014
 
 namespace GaldaTro.Tests
 {
     /// <summary>
     /// A small HTTP server on 127.0.0.1 that answers every request with what the test gives and
     /// keeps the requests. As WebRequest.DefaultWebProxy it receives the requests the library
-    /// sends to its own addresses, so nothing leaves this machine.
+    /// sends to its own addresses, so nothing leaves this machine; an https request's CONNECT is
+    /// answered with a TLS tunnel under a certificate made for the test, and its head is kept
+    /// before the inner request's.
     /// </summary>
     internal sealed class LocalHttpServer : IDisposable
     {
@@ -20,6 +28,8 @@ namespace GaldaTro.Tests
 
         public readonly List<(string Head, byte[] Body)> Requests = new List<(string, byte[])>();
         public Func<string, string> Answer = body => "";
+
+        private static readonly X509Certificate2 Certificate = MakeCertificate();
 
         public LocalHttpServer()
         {
@@ -32,6 +42,8 @@ namespace GaldaTro.Tests
         public LocalHttpServer AsProxy()
         {
             WebRequest.DefaultWebProxy = new WebProxy(Url);
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                certificate.GetCertHashString() == Certificate.GetCertHashString();
             return this;
         }
 
@@ -40,6 +52,7 @@ namespace GaldaTro.Tests
         public void Dispose()
         {
             WebRequest.DefaultWebProxy = _previousProxy;
+            ServicePointManager.ServerCertificateValidationCallback = null;
             _listener.Stop();
         }
 
@@ -57,9 +70,17 @@ namespace GaldaTro.Tests
                     return;
                 }
                 using (client)
-                using (var stream = client.GetStream())
                 {
+                    Stream stream = client.GetStream();
                     var head = ReadHead(stream);
+                    if (head.StartsWith("CONNECT "))
+                    {
+                        Write(stream, "HTTP/1.1 200 Connection established\r\n\r\n");
+                        var tunnel = new SslStream(stream);
+                        tunnel.AuthenticateAsServer(Certificate);
+                        stream = tunnel;
+                        head += ReadHead(stream);
+                    }
                     if (head.Contains("Expect: 100-continue", StringComparison.OrdinalIgnoreCase))
                         Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
                     var body = new byte[ContentLength(head)];
@@ -72,6 +93,14 @@ namespace GaldaTro.Tests
                     stream.Write(answer, 0, answer.Length);
                 }
             }
+        }
+
+        private static X509Certificate2 MakeCertificate()
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
         }
 
         private static string ReadHead(Stream stream)

@@ -51,15 +51,16 @@ namespace GaldaTro.Tests
             {
                 Config.ClearOrders();
                 var config = Archive(
-                    ("pptp.txt", "login: pptpuser" + Nl + "password: pptppass" + Nl + "host: pptp.galdatro.example"),
-                    ("l2tp.txt", "login: l2tpuser" + Nl + "key: sharedkey" + Nl + "password: l2tppass" + Nl + "host: l2tp.galdatro.example"),
+                    ("pptp.txt", "login: pptpuser" + Nl + "password: pptp:pass" + Nl + "host: pptp.galdatro.example"),
+                    ("l2tp.txt", "login: l2tpuser" + Nl + "key:" + Nl + "password: l2tppass" + Nl + "host: l2tp.galdatro.example"),
                     ("client.ovpn", "client" + Nl + "remote vpn.galdatro.example 1194"));
                 Config.UpdateOrders(new List<OrderEntry> { Order(1, "active", 10, config), Order(2, "expired", -1) }, true);
 
                 var active = Assert.Single(Config.ActiveOrders);
                 Assert.Equal(1, active.OrderId);
-                Assert.Equal(("pptpuser", "pptppass", "pptp.galdatro.example"), (active.Cfg.Pptp.Login, active.Cfg.Pptp.Password, active.Cfg.Pptp.Host));
-                Assert.Equal(("l2tpuser", "sharedkey", "l2tppass", "l2tp.galdatro.example"),
+                // A value keeps the colons it holds, and may be empty.
+                Assert.Equal(("pptpuser", "pptp:pass", "pptp.galdatro.example"), (active.Cfg.Pptp.Login, active.Cfg.Pptp.Password, active.Cfg.Pptp.Host));
+                Assert.Equal(("l2tpuser", "", "l2tppass", "l2tp.galdatro.example"),
                     (active.Cfg.L2Tp.Login, active.Cfg.L2Tp.Key, active.Cfg.L2Tp.Password, active.Cfg.L2Tp.Host));
                 Assert.Contains("remote vpn.galdatro.example 1194", Encoding.GetEncoding(1251).GetString(active.Cfg.Ovpn.File));
                 Assert.Equal(2, Assert.Single(Config.ExpiredOrders).OrderId);

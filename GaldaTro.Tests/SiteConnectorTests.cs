@@ -55,7 +55,9 @@ namespace GaldaTro.Tests
             var (method, members) = Call(service.LastBody);
             Assert.Equal("demo", method);
             Assert.Equal(("demo@galdatro.example", "DE", "ru"), (members["email"], members["country"], members["locale"]));
-            Assert.StartsWith("POST http://vpn-service.example/RPC2 ", service.Requests[0].Head);
+            // The sign-in data reaches the service only inside a TLS tunnel.
+            Assert.StartsWith("CONNECT vpn-service.example:443 ", service.Requests[0].Head);
+            Assert.Contains("\r\n\r\nPOST /RPC2 ", service.Requests[0].Head);
             var order = Assert.Single(Config.ActiveOrders);
             Assert.Equal((77, "demo77", "pass77", "pptp.de.galdatro.example"), (order.OrderId, order.Cfg.Pptp.Login, order.Cfg.Pptp.Password, order.Cfg.Pptp.Host));
             Assert.True(Config.Demo);

@@ -95,21 +95,21 @@ namespace GaldaTro.Common.Connectors
                 var s = text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 if (e.Name.ToLower().StartsWith("pptp"))
                 {
-                    // Each line is expected as "name: value"; the value is the second field after
-                    // splitting on ':', so a value that itself holds ':' is cut short and a line
-                    // without ':' throws.
-                    result.Pptp.Login = s[0].Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
-                    result.Pptp.Password = s[1].Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
-                    result.Pptp.Host = s[2].Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
+                    // Each line is expected as "name: value"; the value is all that follows the
+                    // first ':', so it keeps any ':' it holds and may be empty. A line without ':'
+                    // throws.
+                    result.Pptp.Login = s[0].Split(new[] { ":" }, 2, StringSplitOptions.None)[1].Trim();
+                    result.Pptp.Password = s[1].Split(new[] { ":" }, 2, StringSplitOptions.None)[1].Trim();
+                    result.Pptp.Host = s[2].Split(new[] { ":" }, 2, StringSplitOptions.None)[1].Trim();
                 }
                 if (e.Name.ToLower().StartsWith("l2tp"))
                 {
                     // The l2tp entry needs four lines in the order login, key, password, host;
                     // fewer lines throw.
-                    result.L2Tp.Login = s[0].Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
-                    result.L2Tp.Key = s[1].Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
-                    result.L2Tp.Password = s[2].Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
-                    result.L2Tp.Host = s[3].Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
+                    result.L2Tp.Login = s[0].Split(new[] { ":" }, 2, StringSplitOptions.None)[1].Trim();
+                    result.L2Tp.Key = s[1].Split(new[] { ":" }, 2, StringSplitOptions.None)[1].Trim();
+                    result.L2Tp.Password = s[2].Split(new[] { ":" }, 2, StringSplitOptions.None)[1].Trim();
+                    result.L2Tp.Host = s[3].Split(new[] { ":" }, 2, StringSplitOptions.None)[1].Trim();
                 }
                 if (e.Name.ToLower().EndsWith(".ovpn"))
                 {

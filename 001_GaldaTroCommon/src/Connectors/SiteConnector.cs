@@ -42,7 +42,7 @@ namespace GaldaTro.Common.Connectors
 		private IFiveServer GetProxy()
 		{
 			var proxy = XmlRpcProxyGen.Create<IFiveServer>();
-			proxy.Url = string.Format("{0}/RPC2", "http://vpn-service.example");
+			proxy.Url = string.Format("{0}/RPC2", "https://vpn-service.example");
 			proxy.AttachLogger(new Tracer());
 			proxy.Timeout = Config.XmlRpcTimeout;
 			proxy.AllowAutoRedirect = false;
