@@ -85,13 +85,17 @@ namespace SelteLor
             // The loop ends only when App.Terminating is set.
             while (!App.Terminating)
             {
-                // The flag is cleared only after a successful update, so a failed lookup is
-                // retried on every pass until one succeeds.
-                if (_doScan && UpdateIpConfig())
+                // The flag is cleared before the lookup, so a connect or disconnect during it asks
+                // for another; a failed lookup sets it again and is retried on every pass until
+                // one succeeds.
+                if (_doScan)
                 {
                     _doScan = false;
 
-                    SetIpData();
+                    if (UpdateIpConfig())
+                        SetIpData();
+                    else
+                        _doScan = true;
                 }
 
                 ThreadEx.SleepEx(System.Threading.Thread.CurrentThread, 2000);

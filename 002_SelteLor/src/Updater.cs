@@ -144,7 +144,7 @@ namespace SelteLor
             }
 
             /* Составляем список устаревших файлов */
-            List<FileEntry> unUpdated = entriesFromServer.Where(r => entriesFromClient.All(f => f.Hash != r.Hash)).ToList();
+            List<FileEntry> unUpdated = entriesFromServer.Where(r => entriesFromClient.All(f => f.SubPath != r.SubPath || f.Hash != r.Hash)).ToList();
             
             if (unUpdated.Count == 0)
             {
@@ -238,6 +238,7 @@ namespace SelteLor
                 {
                     try
                     {
+                        File.Delete(subPath.Replace(".upd", ""));
                         File.Move(subPath, subPath.Replace(".upd", ""));
                     }
                     catch (Exception er)

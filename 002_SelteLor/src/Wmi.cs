@@ -41,7 +41,10 @@ namespace SelteLor
                         ManagementBaseObject methodParameters = instance.GetMethodParameters("EnableStatic");
                         methodParameters["IPAddress"] = adapterOptions.IpAdress;
                         methodParameters["SubnetMask"] = adapterOptions.SubnetMask;
-                        instance.InvokeMethod("EnableStatic", methodParameters, null);
+                        ManagementBaseObject result = instance.InvokeMethod("EnableStatic", methodParameters, null);
+                        // 0 and 1 (a restart is needed) mean the settings were taken.
+                        if ((uint)result["ReturnValue"] > 1)
+                            throw new ManagementException("EnableStatic returned " + result["ReturnValue"]);
                     }
                     catch (Exception)
                     {

@@ -339,6 +339,7 @@ namespace SelteLor.Controls
                         _order.ConnectStatus = InternalStatus.Disconnected;
                         _order.SaveOrderState();
                         ShowOrderStatus();
+                        GlobalEvents.Connecting(this, _order);
                         DoConnect();
                     }
                     else

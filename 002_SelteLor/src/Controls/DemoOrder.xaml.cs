@@ -148,11 +148,11 @@ namespace SelteLor.Controls
         /// </summary>
         private void BtnConnectClick(object sender, RoutedEventArgs e)
         {
+            if (_order == null)
+                return;
+
             if (Order.ConnectStatus == InternalStatus.Disconnected)
             {
-                if (_order == null)
-                    return;
-
                 btnConnect.IsEnabled = false;
                 Config.ManualDisconnect = false;
                 _order.ConnectStatus = InternalStatus.Connecting;

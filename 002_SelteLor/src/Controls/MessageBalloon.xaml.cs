@@ -31,9 +31,8 @@ namespace SelteLor.Controls {
 		public bool IsError {
 			get { return _isError; }
 			set {
-				// The state changes before the field is stored, and it is "Error" whether the
-				// value is true or false.
-				VisualStateManager.GoToState(this, "Error", false);
+				// The state changes before the field is stored.
+				VisualStateManager.GoToState(this, value ? "Error" : "NotError", false);
 				_isError = value;
 			}
 		}
