@@ -42,6 +42,16 @@ namespace GaldaTro.Tests
                 ras.DoDisconnect();
                 Assert.Equal(InternalStatus.Disconnected, order.ConnectStatus);
                 Assert.Empty(RasConnection.GetActiveConnections());
+
+                // After a restart the order's own connector takes over the live connection, as
+                // BeginDisconnect uses it (BeginDisconnect names a WPF type, so it can't run here).
+                Assert.True(ras.DoConnect(), ras.Message);
+                Assert.True(SpinWait.SpinUntil(() => RasConnection.GetActiveConnections().Length == 1, 5000));
+                var restored = new InternalOrderEntry(OrderListTests.Order(31, "active", 10, config));
+                restored.SetRasEntry(RasConnection.GetActiveConnections()[0]);
+                restored._ras.DoDisconnect();
+                Assert.Equal(InternalStatus.Disconnected, restored.ConnectStatus);
+                Assert.Empty(RasConnection.GetActiveConnections());
             }
             finally
             {

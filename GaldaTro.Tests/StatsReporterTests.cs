@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using GaldaTro.Common;
 using Xunit;
 
@@ -57,6 +58,22 @@ namespace GaldaTro.Tests
             {
                 File.Delete(zipFile);
             }
+        }
+
+        [Fact]
+        public void QueuedErrorsThatCannotBeSentAreLoggedAndTheSenderGoesOn()
+        {
+            Logger.InitLogger();
+            var log = Config.LogPath + "galdatro_core.log";
+            File.WriteAllText(log, "");
+            using (var closed = new LocalHttpServer())
+                Config.BugsUrl = closed.Url + "bugs/";
+
+            StatsReporter.QueueReportError(new System.Exception("first"));
+            StatsReporter.QueueReportError(new System.Exception("second"));
+            StatsReporter.StartReporter();
+
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(log).Split("Error report not sent").Length == 3, 10000));
         }
     }
 }

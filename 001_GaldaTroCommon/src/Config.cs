@@ -49,11 +49,12 @@ namespace GaldaTro.Common
         {
             get
             {
-                // Opened writable, and the key is not closed on this path.
-                RegistryKey rKey = Registry.CurrentUser.OpenSubKey(RegRoot, true);
-                if (rKey == null)
-                    return "";
-                return (string) rKey.GetValue("Gate", "");
+                using (RegistryKey rKey = Registry.CurrentUser.OpenSubKey(RegRoot, true))
+                {
+                    if (rKey == null)
+                        return "";
+                    return (string) rKey.GetValue("Gate", "");
+                }
             }
             set
             {
@@ -162,6 +163,8 @@ namespace GaldaTro.Common
                     rkeyHr.SetValue("CurrentWindow", (Application.Current.MainWindow != null) ? Application.Current.MainWindow.GetType().ToString() : "");
                     rkeyHr.SetValue("WindowVisible", (Application.Current.MainWindow == null) ? "True" : ((Application.Current.MainWindow.Visibility == Visibility.Visible) ? "True" : "False"));
                     rkeyHr.SetValue("Authorized", Authorized);
+                    rkeyHr.Close();
+                    rkey.Close();
                     return;
                 }
                 RegistryKey mKey = Registry.CurrentUser.OpenSubKey(RegRoot, true);
@@ -169,6 +172,7 @@ namespace GaldaTro.Common
                     return;
                 // false means a missing subkey is not an error, so clearing twice is harmless.
                 mKey.DeleteSubKey("HotRestart", false);
+                mKey.Close();
             }
         }
 
@@ -433,14 +437,16 @@ namespace GaldaTro.Common
                 if (autorun)
                     key.SetValue(AutoRunKey, process);
                 else
-                    key.DeleteValue(AutoRunKey);
-                // Close is skipped when SetValue or DeleteValue throws.
-                key.Close();
+                    key.DeleteValue(AutoRunKey, false);
             }
             catch (Exception e)
             {
                 Logger.Log.Error(e.Message, e);
                 return false;
+            }
+            finally
+            {
+                key.Close();
             }
             return true;
         }
@@ -459,6 +465,10 @@ namespace GaldaTro.Common
             {
                 Logger.Log.Error(e.Message, e);
                 return false;
+            }
+            finally
+            {
+                key.Close();
             }
         }
 

@@ -212,6 +212,15 @@ namespace DotRas
             }
         }
 
+        public int Count
+        {
+            get
+            {
+                lock (_entries)
+                    return _entries.Count;
+            }
+        }
+
         public bool Contains(string name)
         {
             return this[name] != null;

@@ -293,6 +293,7 @@ namespace GaldaTro.Common.Connectors
                     if(soft==null)return;
                     if (soft.GetValueNames().Any(v => v == "Active_OrderId"))
                         soft.DeleteValue("Active_OrderId");
+                    soft.Close();
                 };
             }
         }

@@ -236,9 +236,9 @@ namespace GaldaTro.Common.Connectors
             proc.Start();
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
-            // The wait runs in one-second slices. It ends when the installer exits, when any
-            // stderr line (including the end-of-stream null) clears _waitInstall, or when
-            // WaitForExit throws. An installer still running after that is killed.
+            // The wait runs in one-second slices. It ends when the installer exits, when the
+            // end of its stderr clears _waitInstall, or when WaitForExit throws. An installer
+            // still running after that is killed; the last wait takes in all of its output.
             _waitInstall = true;
             while (_waitInstall)
             {
@@ -256,6 +256,8 @@ namespace GaldaTro.Common.Connectors
             }
             if (!proc.HasExited)
                 proc.Kill();
+            proc.WaitForExit();
+            proc.Close();
             // Success is decided only by this exact phrase in the installer output, not by the
             // exit code.
             var result = _instLog.Any(s => !string.IsNullOrEmpty(s) && s.Contains("Drivers installed successfully."));
@@ -296,8 +298,8 @@ namespace GaldaTro.Common.Connectors
                                 key.SetValue("Name", Config.TapName, RegistryValueKind.String);
                                 TextEvent("Connection renamed");
                             }
-                            key.Close();
                         }
+                        key.Close();
                     }
                 }
                 connections.Close();
@@ -313,15 +315,19 @@ namespace GaldaTro.Common.Connectors
         {
             // A null Data value marks the end of the stream. It is still stored, and later readers
             // of _instLog skip null and empty entries.
-            _instLog.Add(e.Data);
+            lock (_instLog)
+                _instLog.Add(e.Data);
             if (!String.IsNullOrEmpty(e.Data))
                 TextEvent(e.Data);
         }
         private void OnInstallError(object sender, DataReceivedEventArgs e)
         {
-            _instLog.Add(e.Data);
-            // Any stderr event stops the wait loop, even one carrying only the end-of-stream null.
-            _waitInstall = false;
+            lock (_instLog)
+                _instLog.Add(e.Data);
+            // Only the end of stderr stops the wait loop; a warning line leaves the installer at
+            // its work.
+            if (e.Data == null)
+                _waitInstall = false;
             if (!String.IsNullOrEmpty(e.Data))
                 ErrorEvent(e.Data, null, false);
         }
@@ -370,8 +376,8 @@ namespace GaldaTro.Common.Connectors
                                 key.SetValue("Name", name + " (old)", RegistryValueKind.String);
                                 TextEvent("Connection found by name, but on wrong hardware. Connection renamed with postfix \"(old)\".");
                             }
-                            key.Close();
                         }
+                        key.Close();
                     }
                 }
                 ni.Close();
@@ -543,6 +549,9 @@ namespace GaldaTro.Common.Connectors
                 if (proc != null)
                 {
                     Process = proc;
+                    Process.Exited += ProcessExited;
+                    Process.EnableRaisingEvents = true;
+                    _connected = true;
                     return;
                 }
                 // If the pid does not match, the first OpenVPN process found is adopted, even if
@@ -553,6 +562,9 @@ namespace GaldaTro.Common.Connectors
                     // По описанию процесса определить, его ли мы запускали, тяжело, можно попробовать поискать по аргументам командной строки или пути
                     // В данном случае даем комфортные условия, щюбы работал отладчик на клиенте. Считаем, что если процесс запущен один, то это наш процесс
                     Process = proc;
+                    Process.Exited += ProcessExited;
+                    Process.EnableRaisingEvents = true;
+                    _connected = true;
                 }
             }
             catch (Exception e)

@@ -341,11 +341,14 @@ namespace GaldaTro.Common.Connectors
 			if (args.TimedOut)
 			{
 				DoErrorEvent("Connection time out!");
+				Order.ConnectStatus = InternalStatus.Disconnected;
+				GlobalEvents.Disconnected(this, Order);
 				return;
 			}
 			if (args.Connected)
 			{
 				_watcher.Handle = _handle;
+				_connected = true;
 				DoTextEvent("Connected");
 				GlobalEvents.Connected(this,Order);
 

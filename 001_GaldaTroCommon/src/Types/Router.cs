@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Windows;
 using System.Xml;
 using DotRas;
@@ -177,13 +178,14 @@ namespace GaldaTro.Common.Types
                 {
                     // Потеря интернета во время игры - это не проблема интернета, это проблема маршрутизации. 
                     // Шлюз стал равен 0.0.0.0 - http://www.cisco.com/en/US/tech/tk365/technologies_design_guide09186a008012084b.html
-                    var gateIface = interfaces.FirstOrDefault(i => i.GetIPProperties().GetIPv4Properties().Index == defGate.InterfaceIndex);
-                    // Without a matching interface or any unicast address nothing is recorded, and
-                    // the earlier backup values stay as they were.
-                    if (gateIface != null && gateIface.GetIPProperties().UnicastAddresses.Count > 0)
+                    var gateIface = interfaces.FirstOrDefault(i => i.Supports(NetworkInterfaceComponent.IPv4) && i.GetIPProperties().GetIPv4Properties().Index == defGate.InterfaceIndex);
+                    var gateAddress = gateIface == null ? null : gateIface.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+                    // Without a matching interface or any IPv4 unicast address nothing is recorded,
+                    // and the earlier backup values stay as they were.
+                    if (gateAddress != null)
                     {
-                        _backup.DefaultIPGateway = new[] { gateIface.GetIPProperties().UnicastAddresses[0].Address.ToString() };
-                        _backup.IPSubnet = new[] { gateIface.GetIPProperties().UnicastAddresses[0].IPv4Mask.ToString() };
+                        _backup.DefaultIPGateway = new[] { gateAddress.Address.ToString() };
+                        _backup.IPSubnet = new[] { gateAddress.IPv4Mask.ToString() };
                         // Metric1 is cast to ushort, so a metric above 65535 wraps; for example
                         // 65536 becomes 0.
                         _backup.GatewayCostMetric = new ushort[] { (ushort)defGate.Metric1 };
@@ -441,7 +443,7 @@ namespace GaldaTro.Common.Types
                 return false;
             }
 
-            if ((res is string) == false)
+            if ((res is string) == false || (string)res == "")
             {
                 return false;
             }
@@ -511,9 +513,8 @@ namespace GaldaTro.Common.Types
             {
                 string path = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User);
                 phoneBook.Open(path);
-                // Entries[0] throws when the user phone book has no entries, so GetActiveAdapter
-                // fails without any VPN entry defined.
-                RasEntry entry = phoneBook.Entries[0];
+                // The user phone book may hold no entries at all.
+                RasEntry entry = phoneBook.Entries.Count > 0 ? phoneBook.Entries[0] : null;
 
                 //Идея проверки соединения: http://www.codeproject.com/Articles/13551/Retrieving-Ip-Address-associated-with-a-RAS-Dial-Up-connection
             }
@@ -673,11 +674,13 @@ namespace GaldaTro.Common.Types
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
 
-            Process proc = new Process {StartInfo = pi};
-            proc.Start();
-            // This blocks until route.exe exits, with no timeout.
-            proc.WaitForExit();
-            return proc.ExitCode == 0;
+            using (Process proc = new Process {StartInfo = pi})
+            {
+                proc.Start();
+                // This blocks until route.exe exits, with no timeout.
+                proc.WaitForExit();
+                return proc.ExitCode == 0;
+            }
         }
 
         private static bool IsAddress(string value)
