@@ -45,7 +45,7 @@ namespace GaldaTro.Common
         public static string _SiteLogin = String.Empty;
         public static string _SitePassword = String.Empty;
 
-        public static string DefaultGate1
+        public static string DefaultGate
         {
             get
             {
@@ -60,7 +60,7 @@ namespace GaldaTro.Common
             {
                 // The gate is written only once: a stored non-empty gate is never overwritten, and
                 // null or empty values are ignored.
-                if (DefaultGate1 == "" && !String.IsNullOrEmpty(value))
+                if (DefaultGate == "" && !String.IsNullOrEmpty(value))
                 {
                     RegistryKey rKey = Registry.CurrentUser.OpenSubKey(RegRoot, true);
                     if (rKey == null)

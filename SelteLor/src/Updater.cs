@@ -50,7 +50,7 @@ namespace SelteLor
             }
         }
 
-        static bool Update2()
+        static bool UpdateByInstaller()
         {
             var wc = new WebClient();
             string basePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -320,7 +320,7 @@ namespace SelteLor
                     return;
                 }
 
-                var needRestart = Update2();
+                var needRestart = UpdateByInstaller();
                 
                 if (!needRestart)
                 {

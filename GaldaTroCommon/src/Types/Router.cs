@@ -266,7 +266,7 @@ namespace GaldaTro.Common.Types
             return false;
         }
 
-        public bool AddFixedRoute1(string host)
+        public bool AddFixedRoute(string host)
         {
             IPAddress[] addrs;
             bool addCache = false;
@@ -387,7 +387,7 @@ namespace GaldaTro.Common.Types
             return null;
         }
 
-        public void RemoveFixedRoute1(string host)
+        public void RemoveFixedRoute(string host)
         {
             IPAddress[] addrs;
 
@@ -432,7 +432,7 @@ namespace GaldaTro.Common.Types
                 return false;
             }
 
-            return AppendRoute2("0.0.0.0", "0.0.0.0", _backup.DefaultIPGateway[0]);
+            return AppendRoute("0.0.0.0", "0.0.0.0", _backup.DefaultIPGateway[0]);
         }
 
         private bool ReadBackup()
@@ -693,7 +693,7 @@ namespace GaldaTro.Common.Types
         /// <summary>
         /// Добавляет в таблицу маршрутизации системы запись
         /// </summary>
-        public bool AppendRoute2(string ip, string mask, string gate)
+        public bool AppendRoute(string ip, string mask, string gate)
         {
             if (!IsAddress(ip) || !IsAddress(mask) || !IsAddress(gate))
             {
