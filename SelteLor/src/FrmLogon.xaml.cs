@@ -96,7 +96,7 @@ namespace SelteLor
             waiterUserControl.SecondLine = string.Format(" as \"{0}\"", Config.SiteLogin);
             waiterUserControl.btnRetry.IsEnabled = false;
             waiterUserControl.btnRetype.IsEnabled = false;
-            waiterUserControl.imgTrobbler.Visibility = Visibility.Visible;
+            waiterUserControl.imgThrobber.Visibility = Visibility.Visible;
             pnlLogon.Visibility = Visibility.Collapsed;
             // App.Site is shared, so the demo flag is cleared before it is handed to the worker.
             App.Site.Demo = false;
@@ -128,7 +128,7 @@ namespace SelteLor
                 waiterUserControl.FirstLine = e.Error.Message;
                 waiterUserControl.btnRetry.IsEnabled = true;
                 waiterUserControl.btnRetype.IsEnabled = true;
-                waiterUserControl.imgTrobbler.Visibility = Visibility.Hidden;
+                waiterUserControl.imgThrobber.Visibility = Visibility.Hidden;
             }
             else if (e.Cancelled)  // Cancel pressed
             {
@@ -136,7 +136,7 @@ namespace SelteLor
                 pnlLogon.Visibility = Visibility.Visible;
                 waiterUserControl.btnRetry.IsEnabled = true;
                 waiterUserControl.btnRetype.IsEnabled = true;
-                waiterUserControl.imgTrobbler.Visibility = Visibility.Hidden;
+                waiterUserControl.imgThrobber.Visibility = Visibility.Hidden;
             }
             else
             {

@@ -57,7 +57,7 @@ namespace SelteLor
 				waiterUserControl.FirstLine = e.Error.Message;
 				waiterUserControl.btnRetry.IsEnabled = true;
 				waiterUserControl.btnRetype.Visibility = Visibility.Collapsed;
-				waiterUserControl.imgTrobbler.Visibility = Visibility.Hidden;
+				waiterUserControl.imgThrobber.Visibility = Visibility.Hidden;
 				return;
 			}
 
@@ -66,7 +66,7 @@ namespace SelteLor
 				waiterUserControl.FirstLine = "Cancelled";
 				waiterUserControl.btnRetry.IsEnabled = true;
 				waiterUserControl.btnRetype.IsEnabled = true;
-				waiterUserControl.imgTrobbler.Visibility = Visibility.Hidden;
+				waiterUserControl.imgThrobber.Visibility = Visibility.Hidden;
 				return;
 			}
 
@@ -121,7 +121,7 @@ namespace SelteLor
 			waiterUserControl.FirstLine = "Fetching countries list...";
 			waiterUserControl.btnRetry.IsEnabled = false;
 			waiterUserControl.btnRetype.IsEnabled = false;
-			waiterUserControl.imgTrobbler.Visibility = Visibility.Visible;
+			waiterUserControl.imgThrobber.Visibility = Visibility.Visible;
 
 			cbxCountries.Visibility = Visibility.Collapsed;
 			// Demo must be set on the shared connector before it asks for the demo country list.
@@ -145,7 +145,7 @@ namespace SelteLor
 				waiterUserControl.ClearText();
 				waiterUserControl.FirstLine = e.Error.Message;
 				waiterUserControl.btnRetry.IsEnabled = true;
-				waiterUserControl.imgTrobbler.Visibility = Visibility.Hidden;
+				waiterUserControl.imgThrobber.Visibility = Visibility.Hidden;
 				return;
 			}
 
@@ -153,7 +153,7 @@ namespace SelteLor
 				waiterUserControl.Visibility = Visibility.Visible;
 				waiterUserControl.FirstLine = "Cancelled";
 				waiterUserControl.btnRetry.IsEnabled = true;
-				waiterUserControl.imgTrobbler.Visibility = Visibility.Hidden;
+				waiterUserControl.imgThrobber.Visibility = Visibility.Hidden;
 				return;
 			}
 
@@ -207,7 +207,7 @@ namespace SelteLor
 			pnlUser.Visibility = Visibility.Collapsed;
 			waiterUserControl.btnRetry.IsEnabled = false;
 			waiterUserControl.btnRetype.Visibility = Visibility.Hidden;
-			waiterUserControl.imgTrobbler.Visibility = Visibility.Visible;
+			waiterUserControl.imgThrobber.Visibility = Visibility.Visible;
 			waiterUserControl.FirstLine = string.Format("Connecting to server as \"{0}\"", Config.SiteLogin);
 			waiterUserControl.SecondLine = "in demo-mode...";
 

@@ -75,11 +75,11 @@ namespace SelteLor
         /// </summary>
         private void StartIpUpdate()
         {
-            var t = new System.Threading.Thread(DoUpdteIpConfig);
+            var t = new System.Threading.Thread(DoUpdateIpConfig);
             t.Start();
         }
 
-        private void DoUpdteIpConfig()
+        private void DoUpdateIpConfig()
         {
             int count = 0;
             // The loop ends only when App.Terminating is set.

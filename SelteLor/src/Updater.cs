@@ -295,18 +295,18 @@ namespace SelteLor
 
         static void DoMonitoring()
         {
-            var needDelayTimeMiliseconds = 0;
+            var needDelayTimeMilliseconds = 0;
             while (!App.Terminating)
             {
-                if (needDelayTimeMiliseconds >= Config.UpdateDelta * 1000)
+                if (needDelayTimeMilliseconds >= Config.UpdateDelta * 1000)
                 {
-                    needDelayTimeMiliseconds = 0;
+                    needDelayTimeMilliseconds = 0;
                     CheckForUpdates();
                 }
                 else
                 {
                     Thread.Sleep(500);
-                    needDelayTimeMiliseconds += 500;
+                    needDelayTimeMilliseconds += 500;
                 }
             }
         }

@@ -18,7 +18,7 @@ namespace SelteLor
                     ao.AdapterName = adapterName;
                     ao.ServiceName = (string)instance["ServiceName"];
                     ao.MacAddress = (string)instance["MACAddress"];
-                    ao.IpAdress = (string[])instance["IPAddress"];
+                    ao.IpAddress = (string[])instance["IPAddress"];
                     ao.SubnetMask = (string[])instance["IPSubnet"];
                     ao.Gateways = (string[])instance["DefaultIPGateway"];
                     ao.DnsAddresses = (string[])instance["DNSServerSearchOrder"];
@@ -39,7 +39,7 @@ namespace SelteLor
                     try
                     {
                         ManagementBaseObject methodParameters = instance.GetMethodParameters("EnableStatic");
-                        methodParameters["IPAddress"] = adapterOptions.IpAdress;
+                        methodParameters["IPAddress"] = adapterOptions.IpAddress;
                         methodParameters["SubnetMask"] = adapterOptions.SubnetMask;
                         ManagementBaseObject result = instance.InvokeMethod("EnableStatic", methodParameters, null);
                         // 0 and 1 (a restart is needed) mean the settings were taken.
@@ -69,7 +69,7 @@ namespace SelteLor
         public string AdapterName = "";
         public string ServiceName = "";
         public string MacAddress = "";
-        public string[] IpAdress = new string[] { };
+        public string[] IpAddress = new string[] { };
         public string[] SubnetMask = new string[] { };
         public string[] Gateways = new string[] { };
         public string[] DnsAddresses = new string[] { };

@@ -64,7 +64,7 @@ namespace GaldaTro.Common.Connectors
 			{
 				Login = Config.SiteLogin,
 				Password = Config.SitePassword,
-				LoadGonfig = true
+				LoadConfig = true
 			};
 
 			OrderEntry[] orders;
@@ -144,7 +144,7 @@ namespace GaldaTro.Common.Connectors
 				{
 					Login = Config.SiteLogin,
 					Password = Config.SitePassword,
-					LoadGonfig = false
+					LoadConfig = false
 				};
 
 				var ipData = proxy.GetClientIp(authData);

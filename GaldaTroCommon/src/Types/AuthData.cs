@@ -3,7 +3,7 @@ namespace GaldaTro.Common.Types
     using CookComputing.XmlRpc;
 
     /// <summary>
-    /// Sign-in data; LoadGonfig goes out as "withConfig".
+    /// Sign-in data; LoadConfig goes out as "withConfig".
     /// </summary>
     public struct AuthData
     {
@@ -14,7 +14,7 @@ namespace GaldaTro.Common.Types
         [XmlRpcMember("password")]
         public string Password;
         [XmlRpcMember("withConfig")]
-        public bool LoadGonfig;
+        public bool LoadConfig;
         #endregion
     }
 }

@@ -3,7 +3,7 @@ namespace GaldaTro.Common.Types
     using System.Net;
     using System.Security.Cryptography.X509Certificates;
 
-    public class SertFake : ICertificatePolicy
+    public class CertificatePolicy : ICertificatePolicy
     {
         /// <summary>
         /// Accepts the certificate only when the platform reports no problem code, so any chain or
