@@ -12,7 +12,7 @@ namespace SelteLor.Controls {
 		/// Target height in device-independent pixels; ShowAnimation grows LayoutRoot to it and
 		/// HideAnimation shrinks it from here to 0.
 		/// </summary>
-		private const double Height = 28;
+		private const double ExpandedHeight = 28;
 
 		public DemoControl() {
 			InitializeComponent();
@@ -33,7 +33,7 @@ namespace SelteLor.Controls {
 			// Starts from the current rendered height, so a control that is already partly open
 			// does not jump back to zero.
 			heightAnimation.From = LayoutRoot.ActualHeight;
-			heightAnimation.To = Height;
+			heightAnimation.To = ExpandedHeight;
 
 			heightAnimation.BeginTime = TimeSpan.FromSeconds(0);
 			heightAnimation.Duration = new Duration(TimeSpan.FromSeconds(0.5));
@@ -55,7 +55,7 @@ namespace SelteLor.Controls {
 			var heightAnimation = new DoubleAnimation();
 			// Always starts from the full height, even when the control is already smaller or
 			// collapsed.
-			heightAnimation.From = Height;
+			heightAnimation.From = ExpandedHeight;
 			heightAnimation.To = 0;
 
 			heightAnimation.BeginTime = TimeSpan.FromSeconds(0);
