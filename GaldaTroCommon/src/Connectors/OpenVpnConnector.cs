@@ -244,7 +244,7 @@ namespace GaldaTro.Common.Connectors
             {
                 try
                 {
-                    var success = proc.WaitForExit((int)(1000 /* ms */));
+                    var success = proc.WaitForExit(1000 /* ms */);
                     if (success)
                         break;
                 }

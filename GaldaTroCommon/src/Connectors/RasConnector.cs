@@ -21,8 +21,7 @@ namespace GaldaTro.Common.Connectors
 			{
 				if (String.IsNullOrEmpty(value))
 					return;
-				var val=Router.Default.ResolveHost(value);
-				_servers = val;
+				_servers = Router.Default.ResolveHost(value);
 			}
 		}
 
@@ -430,9 +429,9 @@ namespace GaldaTro.Common.Connectors
 				Order.ConnectStatus = InternalStatus.Disconnected;
 				GlobalEvents.Disconnected(this, Order); 
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logger.Log.Error(ex2.Message, ex2);
+				Logger.Log.Error(ex.Message, ex);
 				Order.ConnectStatus = InternalStatus.Disconnected;
 				GlobalEvents.Disconnected(this, Order);
 			}

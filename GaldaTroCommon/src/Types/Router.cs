@@ -573,8 +573,8 @@ namespace GaldaTro.Common.Types
             }
 
             var netAdapterConfig = new NetworkAdapterConfiguration();
-            IList<Win32_NetworkAdapterConfiguration> list2 = netAdapterConfig.SelectAll();
-            return list2.FirstOrDefault(c => c.MACAddress == inetAdapter.MACAddress);
+            IList<Win32_NetworkAdapterConfiguration> configs = netAdapterConfig.SelectAll();
+            return configs.FirstOrDefault(c => c.MACAddress == inetAdapter.MACAddress);
         }
 
         private string ConfigToString(Win32_NetworkAdapterConfiguration conf)
