@@ -349,7 +349,7 @@ namespace SelteLor
                                       Margin = new Thickness(20),
                                       Content = "Order VPN now",
                                   };
-                        btn.Click += BtnPricesMouseLeftButtonDown;
+                        btn.Click += BtnPricesClick;
 
                         pnlControls.Children.Add(btn);
                     }
@@ -488,29 +488,29 @@ namespace SelteLor
 
         #region Links
 
-        private void BtnWhyVpnMouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void BtnWhyVpnClick(object sender, RoutedEventArgs e)
         {
             // Each link opens the provider page through the shell, which uses the default handler
             // for the URL.
             System.Diagnostics.Process.Start(string.Format("{0}/why/", "http://vpnsite.example"));
         }
 
-        private void BtnPricesMouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void BtnPricesClick(object sender, RoutedEventArgs e)
         {
             System.Diagnostics.Process.Start(string.Format("{0}/prices/", "http://vpnsite.example"));
         }
 
-        private void BtnTutorialsMouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void BtnTutorialsClick(object sender, RoutedEventArgs e)
         {
             System.Diagnostics.Process.Start(string.Format("{0}/tutorials/", "http://vpnsite.example"));
         }
 
-        private void BtnFaqMouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void BtnFaqClick(object sender, RoutedEventArgs e)
         {
             System.Diagnostics.Process.Start(string.Format("{0}/faq/", "http://vpnsite.example"));
         }
 
-        private void BtnSupportMouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void BtnSupportClick(object sender, RoutedEventArgs e)
         {
             System.Diagnostics.Process.Start(string.Format("{0}/contact/", "http://vpnsite.example"));
         }
