@@ -21,6 +21,12 @@ namespace GaldaTro.Tests
                     connected.Set();
             };
             GlobalEvents.OnConnected += onConnected;
+            // A dial announces its connection to watchers only once its DialCompleted handler has
+            // run, so a hang-up after that can't pull the connection from under that handler.
+            var announced = new ManualResetEventSlim();
+            var watcher = new RasConnectionWatcher();
+            watcher.Connected += (sender, args) => announced.Set();
+            watcher.EnableRaisingEvents = true;
             try
             {
                 // Set up as InternalOrderEntry.BeginConnect sets up a PPTP connection.
@@ -36,6 +42,7 @@ namespace GaldaTro.Tests
 
                 Assert.True(ras.DoConnect(), ras.Message);
                 Assert.True(connected.Wait(5000));
+                Assert.True(announced.Wait(5000));
                 lock (states)
                     Assert.Contains("Phone number: 192.0.2.10", states);
 
@@ -45,8 +52,9 @@ namespace GaldaTro.Tests
 
                 // After a restart the order's own connector takes over the live connection, as
                 // BeginDisconnect uses it (BeginDisconnect names a WPF type, so it can't run here).
+                announced.Reset();
                 Assert.True(ras.DoConnect(), ras.Message);
-                Assert.True(SpinWait.SpinUntil(() => RasConnection.GetActiveConnections().Length == 1, 5000));
+                Assert.True(announced.Wait(5000));
                 var restored = new InternalOrderEntry(OrderListTests.Order(31, "active", 10, config));
                 restored.SetRasEntry(RasConnection.GetActiveConnections()[0]);
                 restored._ras.DoDisconnect();
@@ -56,6 +64,7 @@ namespace GaldaTro.Tests
             finally
             {
                 GlobalEvents.OnConnected -= onConnected;
+                watcher.EnableRaisingEvents = false;
             }
         }
     }
